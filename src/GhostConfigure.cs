@@ -123,7 +123,7 @@ static class GhostConfigure
     static string Inside(string dir, string rel)
     {
         string full = Path.GetFullPath(Path.Combine(dir, rel));
-        if (!full.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new Exception("Option file list points outside the custom folder: " + rel);
         return full;
     }
