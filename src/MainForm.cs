@@ -111,7 +111,7 @@ class MainForm : Form {
             string file = Path.Combine(GhostConfigure.Root, o.Path, img);
             // Missing pictures are skipped rather than shown as errors.
             if (!File.Exists(file)) continue;
-            var im = Image.FromFile(file);
+            var im = Image.FromStream(File.OpenRead(file));
             shots.Controls.Add(new PictureBox {
                 Image = im, SizeMode = PictureBoxSizeMode.Zoom,
                 Size = new Size(Math.Min((int)(im.Width * scale), w - 30), (int)(im.Height * scale * Math.Min(1f, (w - 30) / (im.Width * scale))))
