@@ -1,0 +1,32 @@
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public class MainFormTests
+{
+    static Control Find(Control c, string text)
+    {
+        return c.Text == text ? c : c.Controls.Cast<Control>().Select(x => Find(x, text)).FirstOrDefault(x => x != null);
+    }
+
+    [Fact]
+    public void ListsGroupsShowsCardsAndAppliesAnOption()
+    {
+        using (var form = new MainForm(StandIn.Options()))
+        {
+            form.Show();
+            ListBox groups = form.Controls.OfType<ListBox>().Single();
+            Assert.Equal(new[] { "! Maps", "! Theme" }, groups.Items.Cast<string>());
+
+            groups.SelectedIndex = 1;
+            Assert.NotNull(Find(form, "None of these options matches the files in custom\\ right now (edited by hand or from another version). Pick one to reset it."));
+            Control dark = Find(form, "Dark").Parent;
+            Assert.NotNull(dark.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<PictureBox>().Single().Image);
+
+            ((Button)Find(dark, "Use this")).PerformClick();
+            Assert.Equal(new[] { "! Maps", "Theme" }, groups.Items.Cast<string>());
+            Assert.Equal("Theme", groups.SelectedItem);
+            Assert.NotNull(Find(form, "Dark   (in use)"));
+        }
+    }
+}
