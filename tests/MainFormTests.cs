@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -28,5 +29,20 @@ public class MainFormTests
             Assert.Equal("Theme", groups.SelectedItem);
             Assert.NotNull(Find(form, "Dark   (in use)"));
         }
+    }
+
+    [Fact]
+    public void StartWithoutAnIndexSaysSoAndExits1()
+    {
+        StandIn.Reset();
+        string caption = null;
+        // The message box is modal, so a timer running inside it reads and closes it.
+        var timer = new Timer { Interval = 300 };
+        timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { caption = f.Text; f.Close(); } };
+        timer.Start();
+        MethodInfo main = typeof(GhostConfigure).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.Equal(1, main.Invoke(null, new object[] { new string[0] }));
+        timer.Stop();
+        Assert.Equal("Ghost Configure", caption);
     }
 }
