@@ -98,13 +98,14 @@ public class GhostConfigureTests
         Assert.Equal("maps_large", File.ReadAllText(Path.Combine(maps, "ghost_maps.txt")));
         Assert.Equal(4, Directory.GetFiles(maps).Length);
 
-        // The UI files alone don't make a map option in use: its pack must be the active one.
-        Directory.Delete(maps, true);
+        // The UI files alone don't make a map option in use: its pack must be the active one, which
+        // an interrupted build's marker names none.
+        File.WriteAllText(Path.Combine(maps, "ghost_maps.txt"), "building");
         Assert.False(GhostConfigure.InUse(large));
 
-        Directory.CreateDirectory(maps);
         GhostConfigure.Apply(normal);
         Assert.False(Directory.Exists(maps));
+        Assert.False(Directory.Exists(Path.Combine(Root, "maps_512")));
         Assert.True(GhostConfigure.InUse(normal));
     }
 }
