@@ -103,7 +103,10 @@ class MainForm : Form {
             BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(6), Margin = new Padding(0, 0, 0, 8),
             BackColor = use ? Color.FromArgb(222, 240, 222) : SystemColors.Window
         };
-        p.Controls.Add(new Label { AutoSize = true, Text = o.Title + (use ? "   (in use)" : ""), Font = new Font(Font, FontStyle.Bold) });
+        // Disposing a control leaves its font and image alone, so the card releases them itself.
+        var bold = new Font(Font, FontStyle.Bold);
+        p.Disposed += (s, e) => bold.Dispose();
+        p.Controls.Add(new Label { AutoSize = true, Text = o.Title + (use ? "   (in use)" : ""), Font = bold });
         if (o.Description != "")
             p.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(w - 20, 0), Text = o.Description });
         var shots = new FlowLayoutPanel { AutoSize = true, MaximumSize = new Size(w - 20, 0) };
@@ -111,7 +114,9 @@ class MainForm : Form {
             string file = Path.Combine(GhostConfigure.Root, o.Path, img);
             // Missing pictures are skipped rather than shown as errors.
             if (!File.Exists(file)) continue;
-            var im = Image.FromStream(File.OpenRead(file));
+            // Read into memory, so the file isn't held open for as long as the card shows it.
+            var im = Image.FromStream(new MemoryStream(File.ReadAllBytes(file)));
+            p.Disposed += (s, e) => im.Dispose();
             shots.Controls.Add(new PictureBox {
                 Image = im, SizeMode = PictureBoxSizeMode.Zoom,
                 Size = new Size(Math.Min((int)(im.Width * scale), w - 30), (int)(im.Height * scale * Math.Min(1f, (w - 30) / (im.Width * scale))))

@@ -1,3 +1,5 @@
+using System;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -22,7 +24,15 @@ public class MainFormTests
             groups.SelectedIndex = 1;
             Assert.NotNull(Find(form, "None of these options matches the files in custom\\ right now (edited by hand or from another version). Pick one to reset it."));
             Control dark = Find(form, "Dark").Parent;
-            Assert.NotNull(dark.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<PictureBox>().Single().Image);
+            Image shot = dark.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<PictureBox>().Single().Image;
+            Assert.NotNull(shot);
+            // Another group rebuilds the cards and releases the old ones' image and bold font.
+            Font bold = Find(dark, "Dark").Font;
+            groups.SelectedIndex = 0;
+            Assert.Throws<ArgumentException>(() => shot.Width);
+            Assert.Throws<ArgumentException>(() => bold.Height);
+            groups.SelectedIndex = 1;
+            dark = Find(form, "Dark").Parent;
 
             ((Button)Find(dark, "Use this")).PerformClick();
             Assert.Equal(new[] { "! Maps", "Theme" }, groups.Items.Cast<string>());
