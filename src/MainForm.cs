@@ -55,12 +55,12 @@ class MainForm : Form {
         }
 
         // Null selects the first group.
-        Refresh2(null);
+        RefreshGroups(null);
     }
 
     string Selected { get { return groups.SelectedItem == null ? null : ((string)groups.SelectedItem).TrimStart('!', ' '); } }
 
-    void Refresh2(string keep) {
+    void RefreshGroups(string keep) {
         // Re-read which options match the files before rebuilding the list, so the markers and
         // cards reflect the last Apply.
         inUse = new HashSet<Option>(opts.Where(GhostConfigure.InUse));
@@ -129,7 +129,7 @@ class MainForm : Form {
             catch (Exception ex) { MessageBox.Show("Couldn't apply this option:\n" + ex.Message + "\n\nIf the UI is under Program Files, try running GhostConfigure as administrator.", "Ghost Configure"); }
             // Refresh runs even if Apply threw, keeping the same group selected and updating the
             // in-use state.
-            Refresh2(o.Group);
+            RefreshGroups(o.Group);
         };
         p.Controls.Add(b);
         return p;
