@@ -294,7 +294,7 @@ static class GhostConfigure
                     delegate(string f) { return Path.GetFileNameWithoutExtension(f); }), delegate(string s) { return s != null; });
             };
 
-            var o2 = new Option
+            var option = new Option
             {
                 Path = @"Options\" + name + @"\",
                 Title = field(".name") ?? (prior != null ? prior.Title : name),
@@ -306,8 +306,8 @@ static class GhostConfigure
             foreach (string f in files)
             {
                 string ext = Path.GetExtension(f).ToLowerInvariant();
-                if (Array.IndexOf(UiExt, ext) >= 0) o2.Files.Add(new KeyValuePair<string, string>(Path.GetFileName(f), Sha1(f)));
-                else if (Array.IndexOf(ImageExt, ext) >= 0) o2.Images.Add(Path.GetFileName(f));
+                if (Array.IndexOf(UiExt, ext) >= 0) option.Files.Add(new KeyValuePair<string, string>(Path.GetFileName(f), Sha1(f)));
+                else if (Array.IndexOf(ImageExt, ext) >= 0) option.Images.Add(Path.GetFileName(f));
             }
 
             // UI files in subfolders keep their path relative to the option folder.
@@ -320,11 +320,11 @@ static class GhostConfigure
                 if (Array.Exists(files.ToArray(), delegate(string x) { return x == f; })) continue;
                 string ext = Path.GetExtension(f).ToLowerInvariant();
                 if (Array.IndexOf(UiExt, ext) < 0) continue;
-                o2.Files.Add(new KeyValuePair<string, string>(f.Substring(dir.Length + 1), Sha1(f)));
+                option.Files.Add(new KeyValuePair<string, string>(f.Substring(dir.Length + 1), Sha1(f)));
             }
 
             // Folders with no UI file at any depth are dropped from the index.
-            if (o2.Files.Count > 0) result.Add(o2);
+            if (option.Files.Count > 0) result.Add(option);
         }
         return result;
     }
