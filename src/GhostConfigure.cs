@@ -194,8 +194,7 @@ static class GhostConfigure
             // The stored value is space-separated flags, optionally led by "~"; a missing key or
             // value yields an empty list.
             string line = (k == null ? null : k.GetValue(GamePath)) as string ?? "";
-            var toks = line.Split(' ');
-            return new List<string>(Array.FindAll(toks, delegate(string t) { return t != "" && t != "~"; }));
+            return new List<string>(Array.FindAll(line.Split(' '), delegate(string t) { return t != "" && t != "~"; }));
         }
     }
 
@@ -317,7 +316,7 @@ static class GhostConfigure
             {
                 // Top-level files were already handled, so only files in subfolders are added
                 // here, with paths like "sub\x.xml".
-                if (Array.Exists(files.ToArray(), delegate(string x) { return x == f; })) continue;
+                if (files.Exists(delegate(string x) { return x == f; })) continue;
                 string ext = Path.GetExtension(f).ToLowerInvariant();
                 if (Array.IndexOf(UiExt, ext) < 0) continue;
                 option.Files.Add(new KeyValuePair<string, string>(f.Substring(dir.Length + 1), Sha1(f)));
