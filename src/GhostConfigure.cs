@@ -316,7 +316,7 @@ static class GhostConfigure
             {
                 // Top-level files were already handled, so only files in subfolders are added
                 // here, with paths like "sub\x.xml".
-                if (files.Exists(delegate(string x) { return x == f; })) continue;
+                if (files.Contains(f)) continue;
                 string ext = Path.GetExtension(f).ToLowerInvariant();
                 if (Array.IndexOf(UiExt, ext) < 0) continue;
                 option.Files.Add(new KeyValuePair<string, string>(f.Substring(dir.Length + 1), Sha1(f)));
